@@ -111,8 +111,10 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
+        // Binding a key again gives the entry already bound to it.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
+            if (entries.Find(e => e.Section == section && e.Key == key) is ConfigEntry<T> bound) return bound;
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (values.TryGetValue((section, key), out string text)) entry.SetSerializedValue(text);
             entries.Add(entry);
