@@ -1,6 +1,6 @@
 // Stand-in only, the host's part: starts the world the plug-in expects. It makes the ZDOMan,
 // ZNetScene and ObjectDB with plain donor prefabs, the environments, the inventory screen, the
-// game camera, the local player and a spawn system.
+// game camera and the local player.
 using System;
 using UnityEngine;
 
@@ -72,7 +72,6 @@ public static class World
         camera.AddComponent<Camera>();
         camera.transform.position = new Vector3(0f, 1.6f, 0f);
         new GameObject("Player").AddComponent<Player>().m_faction = Character.Faction.Players;
-        new GameObject("_SpawnSystem").AddComponent<SpawnSystem>();
     }
 
     private static GameObject Make(string name, Transform parent, params Type[] components)
