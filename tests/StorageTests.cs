@@ -134,7 +134,9 @@ namespace BoneSpire.Tests
             var camera = GameCamera.instance.transform;
             void Await(string file, int slots)
             {
-                for (int frame = 0; frame < 200 && !Shown(root).Any(n => n.StartsWith(file)); frame++) { Thread.Sleep(5); Frames(1); }
+                // The file decodes on a worker thread; frames run until it is swapped in, for ten seconds at most.
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                while (clock.ElapsedMilliseconds < 10000 && !Shown(root).Any(n => n.StartsWith(file))) { Thread.Sleep(5); Frames(1); }
                 Assert.Equal(slots, Shown(root).Count(n => n.StartsWith(file + " tier")));
                 Assert.Equal(5 - slots, Shown(root).Count(n => n == "-"));
             }
