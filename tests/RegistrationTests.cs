@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using ValdeLin.BoneSpire;
 using Xunit;
@@ -52,6 +53,26 @@ namespace BoneSpire.Tests
             }
             finally { Console.SetOut(console); }
             Assert.DoesNotContain("Error", log.ToString());
+        }
+
+        [Fact]
+        public void AFailedRegistrationRollsBackThePiecesAlreadyAdded()
+        {
+            var scene = ZNetScene.instance.m_prefabs;
+            var registered = new[] { "gp_bonespire_greater", "gp_bonespire_lesser" }.Select(ZNetScene.instance.GetPrefab).ToArray();
+            scene.RemoveAll(registered.Contains);
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            try { typeof(BoneSpirePlugin).GetMethod("Register", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Plugin, null); }
+            finally
+            {
+                Console.SetOut(console);
+                scene.AddRange(registered);
+            }
+            Assert.Contains("Bone Spire registration failed. System.InvalidOperationException: Failed to register gp_bonespire_lesser_trophy", log.ToString());
+            Assert.Equal(3, scene.Count(p => p.name.StartsWith("gp_bonespire")));
+            Assert.All(registered, p => Assert.Same(p, ZNetScene.instance.GetPrefab(p.name)));
         }
 
         private static string Write(Action<BinaryWriter> body)

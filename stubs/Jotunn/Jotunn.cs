@@ -37,14 +37,8 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        // Checked by the game's peers when they connect; this one-process world has no others.
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }
 
@@ -83,8 +77,6 @@ namespace Jotunn.Entities
             PiecePrefab = UnityEngine.Object.Instantiate(source, holder.transform);
             PiecePrefab.name = name;
             Piece = PiecePrefab.GetComponent<Piece>();
-            PieceTable = pieceConfig.PieceTable;
-            Category = pieceConfig.Category;
             if (Piece == null) return;
             Piece.m_name = pieceConfig.Name;
             Piece.m_description = pieceConfig.Description;
@@ -98,8 +90,6 @@ namespace Jotunn.Entities
 
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
-        public string PieceTable { get; }
-        public string Category { get; }
 
         public bool IsValid() => PiecePrefab != null && Piece != null && Piece.m_resources.All(r => r.m_resItem != null);
     }

@@ -152,7 +152,6 @@ namespace UnityEngine
         public bool HasProperty(string property) => shader != null && shader.properties.Contains(property);
         public Texture GetTexture(string property) => values.TryGetValue(property, out var value) ? value as Texture : null;
         public void SetTexture(string property, Texture texture) => values[property] = texture;
-        public Color GetColor(string property) => values.TryGetValue(property, out var value) ? (Color)value : default;
         public void SetColor(string property, Color color) => values[property] = color;
         public void SetFloat(string property, float value) => values[property] = value;
         public void SetVector(string property, Vector4 value) => values[property] = value;
@@ -198,10 +197,8 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, name = texture.name };
     }
 
     public enum LightType { Spot, Directional, Point }
