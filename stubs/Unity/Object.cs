@@ -77,7 +77,7 @@ namespace UnityEngine
         {
             for (Type type = source.GetType(); type != null && type != typeof(Component); type = type.BaseType)
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if ((field.IsPublic || field.IsDefined(typeof(SerializeField))))
+                    if (field.IsPublic || field.IsDefined(typeof(SerializeField)))
                         field.SetValue(target, CopyValue(field.GetValue(source), map));
         }
 
