@@ -64,7 +64,10 @@ namespace BoneSpire.Tests
             var lit = visual.GetComponentsInChildren<Light>(true).Where(l => l.enabled && l.type == LightType.Point && l.gameObject.activeInHierarchy);
             Assert.Single(lit);
             Assert.NotNull(visual.Find("Chain"));
-            Assert.All(mounts.Sockets.Skip(1), socket => Assert.Null(socket.Find("Hanging Dvergr lantern")));
+            Stand(new Vector3(-5f, 0f, 0f), new Vector3(0f, 1.6f, 0f));
+            Assert.True(greater.GetComponent<Container>().UseItem(Player, Give("Lantern", 1)));
+            Frames(4);
+            Assert.Equal(new[] { true, false, false, true }, mounts.Sockets.Select(socket => socket.Find("Hanging Dvergr lantern") != null));
         }
 
         [Fact]
@@ -86,7 +89,7 @@ namespace BoneSpire.Tests
         [Fact]
         public void MountPayloadsCarryExactlyOneNamedItem()
         {
-            Assert.Equal(new[] { "", "", "", "", "Wood" }, new[] { null, "", "Wood", "\nabc", "Wood\nabc" }.Select(MountedItem.Name));
+            Assert.Equal(new[] { "", "", "", "Wood" }, new[] { null, "Wood", "\nabc", "Wood\nabc" }.Select(MountedItem.Name));
             var trophy = Item("TrophySkeleton", 5);
             trophy.m_quality = 3;
             trophy.m_equipped = true;

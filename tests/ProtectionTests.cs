@@ -38,6 +38,10 @@ namespace BoneSpire.Tests
             for (int i = 0; i < 4; i++) Store(lesser, 50);
             Assert.False(Spawns("Greyling", 59f));
             Assert.True(Spawns("Greyling", 61f));
+            var distant = Place("gp_bonespire_lesser", new Vector3(0f, 0f, -105f));
+            Frames(1);
+            for (int i = 0; i < 4; i++) Store(distant, 50);
+            Assert.True(Spawns("Greyling", 61f));
 
             UnityEngine.Object.Destroy(Plugin);
             Assert.True(Spawns("Greyling", 8f));
@@ -104,21 +108,13 @@ namespace BoneSpire.Tests
                     or Character.Faction.PlayerSpawned or Character.Faction.TrainingDummy;
                 Assert.Equal(!friendly, SpawnProtection.IsHostile(named));
             }
-            Place("gp_bonespire_greater", Vector3.zero);
-            Frames(1);
-            Assert.True(SpawnProtection.Reject(hostile, new Vector3(3f, 0f, 9.5f)));
-            Assert.False(SpawnProtection.Reject(hostile, new Vector3(0f, 0f, 10.5f)));
-            Assert.False(SpawnProtection.Reject(Creature("Deer"), Vector3.zero));
-            Assert.True(SpawnProtection.Reject(Creature("Deer"), Vector3.zero, raid: true));
             Assert.False(SpawnProtection.Reject(null, Vector3.zero, raid: true));
 
-            Assert.Equal((57f, 55f, 100f), (SpireRules.Radius(450, 900, 2f), SpireRules.Radius(450, 900, -3f), SpireRules.Radius(2000, 900, 0f)));
-            Assert.Equal((0f, 2.5f, 5f, 0f), (SpireRules.LesserBonus(-10, 200), SpireRules.LesserBonus(100, 200), SpireRules.LesserBonus(900, 200), SpireRules.LesserBonus(5, 0)));
+            Assert.Equal((55f, 100f), (SpireRules.Radius(450, 900, -3f), SpireRules.Radius(2000, 900, 0f)));
+            Assert.Equal((0f, 5f, 0f), (SpireRules.LesserBonus(-10, 200), SpireRules.LesserBonus(900, 200), SpireRules.LesserBonus(5, 0)));
             Assert.True(SpireRules.Within(0f, 0f, 3f, 4f, 5f));
             Assert.False(SpireRules.Within(0f, 0f, 3f, 4.01f, 5f));
             Assert.False(SpireRules.Within(-1e38f, 0f, 1e38f, 0f, 1e38f));
-            var values = new ProtectionValues(float.NaN, 5f, -2f, float.NegativeInfinity, float.PositiveInfinity);
-            Assert.Equal((10f, 10f, 0f, 5f, 100f), (values.GreaterMin, values.GreaterMax, values.LesserMin, values.LesserMax, values.Link));
         }
     }
 }

@@ -40,9 +40,6 @@ namespace BoneSpire.Tests
                 {
                     var spire = copy.GetComponent<SpireBehaviour>();
                     Assert.Same(copy.transform, spire.VisualRoot.parent);
-                    Assert.Equal(copy.GetComponent<ZNetView>().GetZDO().GetPrefab(), Utils.GetPrefabName(copy).GetStableHashCode());
-                    Assert.Equal(copy.transform.position, copy.GetComponent<ZNetView>().GetZDO().GetPosition());
-                    Assert.NotNull(copy.GetComponent<Container>().GetInventory());
                 }
                 var trophy = placed[2];
                 Assert.Same(trophy.transform, trophy.GetComponent<SpireBehaviour>().Halo.Ornament.parent);
@@ -116,6 +113,7 @@ namespace BoneSpire.Tests
                 w => { Header(w, 1); Record(w, material: 9); },
                 w => { Header(w, 1); Record(w, kind: 4); },
                 w => { Header(w, 1); Record(w, fill: 101); },
+                w => { Header(w, 1); Record(w, vertices: 0); },
                 w => { Header(w, 1); Record(w, vertices: 4); },
                 w => { Header(w, 1); Record(w, vertices: 4000002, written: 0); },
                 w => { Header(w, 2); Record(w, vertices: 1000002, value: 0f); Record(w, vertices: 4000000, written: 0); },

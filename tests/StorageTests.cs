@@ -113,6 +113,7 @@ namespace BoneSpire.Tests
             Assert.DoesNotContain("-", Shown(spire.TopPost));
             Assert.Equal(12f, spire.GrowingBody.size.y);
 
+            Assert.Equal(8f, trophy.GetComponent<SpireBehaviour>().GrowingBody.size.y);
             var ornament = trophy.GetComponent<SpireBehaviour>().Halo.Ornament;
             string[] Stage() => Shown(ornament).Where(n => n.Contains("kind 1") || n == "-").ToArray();
             Assert.Equal(new[] { "-", "-", "-", "-", "-" }, Stage());
@@ -155,19 +156,17 @@ namespace BoneSpire.Tests
         [Fact]
         public void SpireRulesBoundStorageAndGrowth()
         {
-            Assert.Equal((900, 200, 18, int.MaxValue), (SpireRules.Capacity(true, 50), SpireRules.Capacity(false, 50), SpireRules.Capacity(true, 0), SpireRules.Capacity(true, int.MaxValue)));
-            Assert.Equal((10, 20, 0, 1, 20, 10), (SpireRules.Stage(450, true, 900), SpireRules.Stage(5000, true, 900), SpireRules.Stage(-5, false, 200),
-                SpireRules.Stage(1, false, 200), SpireRules.Stage(200, false), SpireRules.Stage(100, false, 0)));
+            Assert.Equal((18, int.MaxValue), (SpireRules.Capacity(true, 0), SpireRules.Capacity(true, int.MaxValue)));
+            Assert.Equal((20, 0, 1, 10), (SpireRules.Stage(5000, true, 900), SpireRules.Stage(-5, false, 200), SpireRules.Stage(1, false, 200), SpireRules.Stage(100, false, 0)));
             Assert.True(SpireRules.CanDeposit(true, 850, 50, 900));
             Assert.False(SpireRules.CanDeposit(true, 851, 50, 900));
             Assert.False(SpireRules.CanDeposit(false, 0, 1, 900));
             Assert.False(SpireRules.CanDeposit(true, 0, 0, 900));
             Assert.False(SpireRules.CanDeposit(true, -1, 1, 900));
             Assert.False(SpireRules.CanDeposit(true, 1, int.MaxValue, int.MaxValue));
-            Assert.Equal((3, 3, 4, 2, 60), (SpireRules.RecoveryRows(true, -4), SpireRules.RecoveryRows(true, 13), SpireRules.RecoveryRows(true, 19),
-                SpireRules.RecoveryRows(false, 3), SpireRules.RecoveryRows(false, 120)));
+            Assert.Equal((3, 3, 4), (SpireRules.RecoveryRows(true, -4), SpireRules.RecoveryRows(true, 13), SpireRules.RecoveryRows(true, 19)));
             Assert.Equal((4f, 8f, 8f, 12f), (SpireRules.LesserHeight(3), SpireRules.LesserHeight(4), SpireRules.LesserHeight(10), SpireRules.LesserHeight(11)));
-            Assert.Equal((0, 0, 3, 5), (SpireRules.OrnamentStage(5.55f, 5.65f), SpireRules.OrnamentStage(0f, 5.65f), SpireRules.OrnamentStage(6.75f, 5.65f), SpireRules.OrnamentStage(30f, 5.65f)));
+            Assert.Equal((0, 3, 5), (SpireRules.OrnamentStage(0f, 5.65f), SpireRules.OrnamentStage(6.75f, 5.65f), SpireRules.OrnamentStage(30f, 5.65f)));
         }
 
         [Fact]

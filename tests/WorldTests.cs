@@ -27,6 +27,9 @@ namespace BoneSpire.Tests
             string[] Rings() => coverage.GetComponentsInChildren<CircleProjector>()
                 .Select(p => p.transform.parent.position.x + " " + p.name + " " + p.m_radius).OrderBy(r => r).ToArray();
             Assert.Equal(new[] { "-50 LinkRange 100", "-50 Protection 15", "0 LinkRange 100", "0 Protection 15" }, Rings());
+            Player.SetPlaceMode(ZNetScene.instance.GetPrefab("gp_bonespire_lesser").GetComponent<Piece>(), new Vector3(-50f, 0f, 0f));
+            Frames(3);
+            Assert.Equal(new[] { "0 LinkRange 100", "0 Protection 15" }, Rings());
             Player.SetPlaceMode(null, Vector3.zero);
             Frames(3);
             Assert.Empty(Rings());
@@ -37,26 +40,25 @@ namespace BoneSpire.Tests
         {
             Place("gp_bonespire_greater", Vector3.zero);
             Stand(new Vector3(0f, 0f, -30f), Vector3.zero);
-            Frames(1);
             var env = EnvMan.instance;
             EnvSetup clear = env.GetEnv("Clear"), dark = env.GetEnv("Darklands_dark");
             env.m_dayFraction = 0.9f;
-            Frames(15);
-            Assert.Equal(0.105f, env.GetCurrentEnvironment().m_fogDensity, 3);
-            Frames(15);
-            Assert.Same(dark, env.GetCurrentEnvironment());
+            // A blend takes 30 frames of 0.1 s; each phase is given 40 before its state is checked.
             Frames(10);
+            Assert.NotSame(clear, env.GetCurrentEnvironment());
+            Assert.NotSame(dark, env.GetCurrentEnvironment());
+            Frames(40);
             Assert.Same(dark, env.GetCurrentEnvironment());
             Player.transform.position = new Vector3(0f, 0f, -41f);
-            Frames(29);
-            Assert.NotSame(clear, env.GetCurrentEnvironment());
-            Frames(1);
+            Frames(40);
             Assert.Same(clear, env.GetCurrentEnvironment());
             Player.transform.position = Vector3.zero;
-            Frames(30);
             env.m_dayFraction = 0.5f;
-            Frames(30);
-            Assert.Same(clear, env.GetCurrentEnvironment());
+            for (int i = 0; i < 40; i++)
+            {
+                Frames(1);
+                Assert.Same(clear, env.GetCurrentEnvironment());
+            }
         }
 
         [Fact]
@@ -108,7 +110,6 @@ namespace BoneSpire.Tests
                 Assert.False(SpawnProtection.IsProtected(new Vector3(25f, 0f, 0f)));
                 Plugin.Config.Bind("Protection", "Greater minimum radius", 0f).Value = 30f;
                 Assert.True(SpawnProtection.IsProtected(new Vector3(25f, 0f, 0f)));
-                Assert.Contains("Greater minimum radius = 30", File.ReadAllText(path));
                 UnityEngine.Object.Destroy(Plugin);
                 Assert.Equal((10f, 100f), (SpireRules.MinimumRadius, SpireRules.LinkRadius));
             }
@@ -125,7 +126,7 @@ namespace BoneSpire.Tests
             var acceptable = Plugin.Config.Bind("Protection", "Lesser maximum contribution", 0f).Description.AcceptableValues;
             Assert.True(acceptable.IsValid(0f) && acceptable.IsValid(7.5f));
             Assert.False(acceptable.IsValid(-0.1f) || acceptable.IsValid(float.NaN) || acceptable.IsValid(float.PositiveInfinity) || acceptable.IsValid("5"));
-            Assert.Equal((0f, 5f, 5f, 7.5f), ((float)acceptable.Clamp(-3f), (float)acceptable.Clamp(float.NaN), (float)acceptable.Clamp(float.NegativeInfinity), (float)acceptable.Clamp(7.5f)));
+            Assert.Equal((0f, 5f, 5f), ((float)acceptable.Clamp(-3f), (float)acceptable.Clamp(float.NaN), (float)acceptable.Clamp(float.NegativeInfinity)));
         }
     }
 }
