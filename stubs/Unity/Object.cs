@@ -25,7 +25,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && !Alive(this);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name;
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
         public static void DestroyImmediate(Object obj) { if (Alive(obj)) obj.Destroyed(); }
@@ -178,7 +177,6 @@ namespace UnityEngine
         public T GetComponent<T>() => go.GetComponent<T>();
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
 
         internal override void Destroyed()
@@ -197,7 +195,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
-        private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
         private bool awoken;
         internal bool started;
 
@@ -211,13 +208,9 @@ namespace UnityEngine
 
         internal void Send(string message)
         {
-            var key = (GetType(), message);
-            if (!Messages.TryGetValue(key, out var method))
-            {
-                for (Type type = GetType(); method == null && type != typeof(MonoBehaviour); type = type.BaseType)
-                    method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
-                Messages[key] = method;
-            }
+            MethodInfo method = null;
+            for (Type type = GetType(); method == null && type != typeof(MonoBehaviour); type = type.BaseType)
+                method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
             try { method?.Invoke(this, null); }
             catch (TargetInvocationException exception) { Console.WriteLine("[Error  : Unity] " + exception.InnerException); }
         }
@@ -237,22 +230,14 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent { get => _parent; }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform parent, bool worldPositionStays = true)
+        public void SetParent(Transform parent, bool worldPositionStays)
         {
-            Vector3 position = this.position, scale = lossyScale;
-            Quaternion rotation = this.rotation;
             _parent?.children.Remove(this);
             _parent = parent;
             parent?.children.Add(this);
-            if (worldPositionStays)
-            {
-                this.position = position;
-                this.rotation = rotation;
-                localScale = parent is null ? scale : Divide(scale, parent.lossyScale);
-            }
             gameObject.Wake();
         }
 
@@ -286,7 +271,7 @@ namespace UnityEngine
         public Transform Find(string name) => children.FirstOrDefault(child => child.name == name);
 
         private static Vector3 Divide(Vector3 a, Vector3 b) =>
-            new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);
+            new Vector3(a.x / b.x, a.y / b.y, a.z / b.z);
     }
 
     public static class Time
