@@ -8,9 +8,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, TwoSided }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum CullMode { Off, Front, Back }
+    public enum CullMode { Off }
     public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
 }
 
@@ -18,27 +18,21 @@ namespace UnityEngine
 {
     public sealed class Mesh : Object
     {
-        private Vector3[] _vertices = Array.Empty<Vector3>(), _normals = Array.Empty<Vector3>();
-        private Vector2[] _uv = Array.Empty<Vector2>();
-        private Color32[] _colors = Array.Empty<Color32>();
-        private Vector4[] _tangents = Array.Empty<Vector4>();
-        private int[] _triangles = Array.Empty<int>();
+        private Vector3[] _vertices = Array.Empty<Vector3>();
 
         public bool isReadable { get; private set; } = true;
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; private set; }
         public Vector3[] vertices { get => Read(_vertices); set => _vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => Read(_normals); set => _normals = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => Read(_uv); set => _uv = (Vector2[])value.Clone(); }
-        public Color32[] colors32 { get => Read(_colors); set => _colors = (Color32[])value.Clone(); }
+        public Vector3[] normals { set { } }
+        public Vector2[] uv { set { } }
+        public Color32[] colors32 { set { } }
         public int[] triangles
         {
-            get => Read(_triangles);
             set
             {
                 int limit = indexFormat == IndexFormat.UInt16 ? Math.Min(_vertices.Length, 65536) : _vertices.Length;
                 if (value.Length % 3 != 0 || value.Any(i => i < 0 || i >= limit)) throw new ArgumentException("Mesh.triangles: indices out of bounds on " + name);
-                _triangles = (int[])value.Clone();
             }
         }
 
@@ -55,40 +49,16 @@ namespace UnityEngine
             bounds = result;
         }
 
-        public void RecalculateNormals()
-        {
-            var sums = new Vector3[_vertices.Length];
-            for (int i = 0; i < _triangles.Length; i += 3)
-            {
-                Vector3 a = _vertices[_triangles[i]], b = _vertices[_triangles[i + 1]], c = _vertices[_triangles[i + 2]];
-                Vector3 face = Vector3.Cross(b - a, c - a);
-                for (int corner = 0; corner < 3; corner++) sums[_triangles[i + corner]] += face;
-            }
-            _normals = sums.Select(n => n.normalized).ToArray();
-        }
+        public void RecalculateNormals() { }
 
-        public void RecalculateTangents()
-        {
-            var tangents = new Vector4[_vertices.Length];
-            for (int i = 0; _uv.Length == _vertices.Length && i < _triangles.Length; i += 3)
-            {
-                int a = _triangles[i], b = _triangles[i + 1], c = _triangles[i + 2];
-                Vector3 e1 = _vertices[b] - _vertices[a], e2 = _vertices[c] - _vertices[a];
-                Vector2 t1 = _uv[b] - _uv[a], t2 = _uv[c] - _uv[a];
-                float det = t1.x * t2.y - t2.x * t1.y;
-                Vector3 tangent = (det == 0 ? e1 : (e1 * t2.y - e2 * t1.y) / det).normalized;
-                foreach (int index in new[] { a, b, c }) tangents[index] = new Vector4(tangent.x, tangent.y, tangent.z, 1f);
-            }
-            _tangents = tangents;
-        }
+        public void RecalculateTangents() { }
 
         // Releasing the CPU copy leaves only the bounds readable.
         public void UploadMeshData(bool markNoLongerReadable)
         {
             if (!markNoLongerReadable) return;
             isReadable = false;
-            _vertices = Array.Empty<Vector3>(); _normals = Array.Empty<Vector3>(); _uv = Array.Empty<Vector2>();
-            _colors = Array.Empty<Color32>(); _tangents = Array.Empty<Vector4>(); _triangles = Array.Empty<int>();
+            _vertices = Array.Empty<Vector3>();
         }
     }
 
@@ -125,41 +95,34 @@ namespace UnityEngine
     public sealed class Material : Object
     {
         private readonly Dictionary<string, object> values;
-        private readonly HashSet<string> keywords;
-        private readonly Dictionary<string, string> tags;
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
+        public int renderQueue { set { } }
 
         public Material(Shader shader)
         {
             this.shader = shader;
             values = new Dictionary<string, object>();
-            keywords = new HashSet<string>();
-            tags = new Dictionary<string, string>();
         }
 
         public Material(Material source)
         {
             shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             values = new Dictionary<string, object>(source.values);
-            keywords = new HashSet<string>(source.keywords);
-            tags = new Dictionary<string, string>(source.tags);
         }
 
         public bool HasProperty(string property) => shader != null && shader.properties.Contains(property);
         public Texture GetTexture(string property) => values.TryGetValue(property, out var value) ? value as Texture : null;
         public void SetTexture(string property, Texture texture) => values[property] = texture;
-        public void SetColor(string property, Color color) => values[property] = color;
-        public void SetFloat(string property, float value) => values[property] = value;
-        public void SetVector(string property, Vector4 value) => values[property] = value;
-        public void SetTextureScale(string property, Vector2 scale) => values[property + "_Scale"] = scale;
-        public void SetTextureOffset(string property, Vector2 offset) => values[property + "_Offset"] = offset;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public void SetOverrideTag(string tag, string value) => tags[tag] = value;
+        public void SetColor(string property, Color color) { }
+        public void SetFloat(string property, float value) { }
+        public void SetVector(string property, Vector4 value) { }
+        public void SetTextureScale(string property, Vector2 scale) { }
+        public void SetTextureOffset(string property, Vector2 offset) { }
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
+        public void SetOverrideTag(string tag, string value) { }
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -201,14 +164,14 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, name = texture.name };
     }
 
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Point }
 
     public sealed class Light : Behaviour
     {
         [field: SerializeField] public LightType type { get; set; } = LightType.Point;
     }
 
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
+    public enum LODFadeMode { }
 
     public struct LOD
     {
@@ -228,24 +191,11 @@ namespace UnityEngine
         [field: SerializeField] public bool enabled { get; set; } = true;
         [field: SerializeField] public LODFadeMode fadeMode { get; set; }
         [field: SerializeField] public bool animateCrossFading { get; set; }
-        [field: SerializeField] public float size { get; private set; }
 
         public LOD[] GetLODs() => (LOD[])_lods.Clone();
         public void SetLODs(LOD[] lods) => _lods = (LOD[])lods.Clone();
 
-        // The group's size is the largest side of the box around its renderers' meshes.
-        public void RecalculateBounds()
-        {
-            var box = new Bounds(transform.position, Vector3.zero);
-            foreach (var renderer in _lods.SelectMany(lod => lod.renderers).Where(r => r))
-            {
-                var filter = renderer.GetComponent<MeshFilter>();
-                if (filter == null || !filter.sharedMesh) continue;
-                box.Encapsulate(renderer.transform.TransformPoint(filter.sharedMesh.bounds.min));
-                box.Encapsulate(renderer.transform.TransformPoint(filter.sharedMesh.bounds.max));
-            }
-            size = Mathf.Max(box.size.x, Mathf.Max(box.size.y, box.size.z));
-        }
+        public void RecalculateBounds() { }
     }
 
     public sealed class Animator : Behaviour { }
