@@ -1,6 +1,5 @@
 // Stand-in for Unity's math types (UnityEngine): only the members the plug-in and its host stand-ins use, with real math.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -12,13 +11,11 @@ namespace UnityEngine
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     }
     #endregion
 
     #region Vector3
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -32,28 +29,20 @@ namespace UnityEngine
         public Vector3 normalized => magnitude is var m && m > 1e-5f ? this / m : zero;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public bool Equals(Vector3 o) => this == o;
-        public override bool Equals(object o) => o is Vector3 v && this == v;
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
     #endregion
 
     #region Vector4
     public struct Vector4
     {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        public Vector4(float x, float y, float z, float w) { }
     }
     #endregion
 
@@ -124,9 +113,8 @@ namespace UnityEngine
     #region Color
     public struct Color
     {
-        public float r, g, b, a;
         public Color(float r, float g, float b) : this(r, g, b, 1) { }
-        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b, float a) { }
         public static Color black => new(0, 0, 0);
     }
     #endregion
@@ -134,8 +122,7 @@ namespace UnityEngine
     #region Color32
     public struct Color32
     {
-        public byte r, g, b, a;
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color32(byte r, byte g, byte b, byte a) { }
     }
     #endregion
 
@@ -164,9 +151,9 @@ namespace UnityEngine
     {
         Vector3 c, e;
         public Bounds(Vector3 center, Vector3 size) { c = center; e = size * 0.5f; }
-        public Vector3 center { get => c; set => c = value; }
-        public Vector3 size { get => e * 2; set => e = value * 0.5f; }
-        public Vector3 extents { get => e; set => e = value; }
+        public Vector3 center { get => c; }
+        public Vector3 size { get => e * 2; }
+        public Vector3 extents { get => e; }
         public Vector3 min => c - e;
         public Vector3 max => c + e;
         public void Encapsulate(Vector3 p)
@@ -182,11 +169,7 @@ namespace UnityEngine
     #region Rect
     public struct Rect
     {
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float x { get; set; }
-        public float y { get; set; }
-        public float width { get; set; }
-        public float height { get; set; }
+        public Rect(float x, float y, float width, float height) { }
     }
     #endregion
 
@@ -196,7 +179,7 @@ namespace UnityEngine
         Vector3 d;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; d = direction.normalized; }
         public Vector3 origin { get; set; }
-        public Vector3 direction { get => d; set => d = value.normalized; }
+        public Vector3 direction { get => d; }
         public Vector3 GetPoint(float distance) => origin + d * distance;
     }
     #endregion
