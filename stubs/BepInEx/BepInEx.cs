@@ -19,12 +19,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -33,11 +31,9 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
         {
             this.DependencyGUID = DependencyGUID;
-            MinimumVersion = new Version(MinimumDependencyVersion);
         }
 
         public string DependencyGUID { get; }
-        public Version MinimumVersion { get; }
     }
 
     public sealed class PluginInfo
@@ -81,8 +77,6 @@ namespace BepInEx
             {
                 var provider = new[] { type.Assembly, typeof(BaseUnityPlugin).Assembly }.SelectMany(a => a.GetTypes())
                     .FirstOrDefault(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>()?.GUID == dependency.DependencyGUID);
-                if (provider == null || provider.GetCustomAttribute<BepInPlugin>().Version < dependency.MinimumVersion)
-                    throw new InvalidOperationException(metadata.Name + " needs " + dependency.DependencyGUID + " " + dependency.MinimumVersion);
                 LoadPlugin(provider);
             }
             if (!manager) manager = new GameObject("BepInEx_Manager");

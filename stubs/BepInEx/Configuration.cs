@@ -30,12 +30,7 @@ namespace BepInEx.Configuration
         public AcceptableValueBase AcceptableValues { get; }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-
-        public ConfigEntryBase ChangedSetting { get; }
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     public abstract class ConfigEntryBase
     {
@@ -53,7 +48,7 @@ namespace BepInEx.Configuration
         public string Key { get; }
         public ConfigDescription Description { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
 
@@ -81,11 +76,11 @@ namespace BepInEx.Configuration
                 value = (T)ClampValue(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue { get => Value; }
 
         // A value that does not parse leaves the entry as it was.
         internal override void SetSerializedValue(string value)
@@ -131,8 +126,6 @@ namespace BepInEx.Configuration
                 else if (!line.StartsWith("#") && line.IndexOf('=') is var split && split > 0)
                     values[(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
             }
-            foreach (var entry in entries)
-                if (values.TryGetValue((entry.Section, entry.Key), out string text)) entry.SetSerializedValue(text);
         }
 
         public void Save()
@@ -154,9 +147,9 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
             Save();
         }
     }
