@@ -8,7 +8,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Dverger, PlayerSpawned, TrainingDummy }
 
     public Faction m_faction = Faction.AnimalsVeg;
 }
@@ -50,7 +50,7 @@ public class Player : Humanoid
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class GameCamera : MonoBehaviour

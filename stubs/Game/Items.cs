@@ -34,7 +34,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Trophy, Utility }
+        public enum ItemType { Material, Trophy, Utility }
 
         public int m_stack = 1, m_quality = 1, m_variant;
         public bool m_equipped;
@@ -67,16 +67,12 @@ public class ObjectDB : MonoBehaviour
 
 public class Inventory
 {
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private int m_width, m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }

@@ -7,10 +7,9 @@ using UnityEngine;
 
 public class Container : MonoBehaviour
 {
-    public enum PrivacySetting { Private, Group, Public }
+    public enum PrivacySetting { Private, Public }
 
     public string m_name = "Chest";
-    public Sprite m_bkg;
     public int m_width = 3, m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Private;
     public bool m_autoDestroyEmpty;
@@ -25,7 +24,7 @@ public class Container : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
         var wear = GetComponent<WearNTear>();
         if (wear != null) wear.m_onDestroyed += OnDestroyed;
@@ -144,7 +143,7 @@ public class CircleProjector : MonoBehaviour
 public class ItemStand : MonoBehaviour
 {
     [Flags]
-    public enum Orientation { Upright = 1, Horizontal = 2, HangWall = 4 }
+    public enum Orientation { Upright = 1, HangWall = 4 }
 
     [Serializable]
     public class OrientationSettings
