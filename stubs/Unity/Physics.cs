@@ -6,8 +6,8 @@ namespace UnityEngine
 {
     public abstract class Collider : Component
     {
-        [field: SerializeField] public bool enabled { get; set; } = true;
-        [field: SerializeField] public bool isTrigger { get; set; }
+        [field: SerializeField] public bool enabled { get; } = true;
+        [field: SerializeField] public bool isTrigger { get; }
 
         public abstract bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance);
         public abstract Vector3 ClosestPoint(Vector3 position);

@@ -70,7 +70,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         [SerializeField] private Material[] _materials = Array.Empty<Material>();
-        [field: SerializeField] public bool enabled { get; set; } = true;
+        public bool enabled { set { } }
         [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         [field: SerializeField] public bool receiveShadows { get; set; } = true;
         public Material sharedMaterial { get => _materials.FirstOrDefault(); set => _materials = new[] { value }; }
@@ -168,7 +168,7 @@ namespace UnityEngine
 
     public sealed class Light : Behaviour
     {
-        [field: SerializeField] public LightType type { get; set; } = LightType.Point;
+        [field: SerializeField] public LightType type { get; } = LightType.Point;
     }
 
     public enum LODFadeMode { }
@@ -188,7 +188,7 @@ namespace UnityEngine
     public sealed class LODGroup : Component
     {
         [SerializeField] private LOD[] _lods = Array.Empty<LOD>();
-        [field: SerializeField] public bool enabled { get; set; } = true;
+        public bool enabled { set { } }
         [field: SerializeField] public LODFadeMode fadeMode { get; set; }
         [field: SerializeField] public bool animateCrossFading { get; set; }
 
