@@ -18,7 +18,7 @@ public class Humanoid : Character
     private readonly Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
 
     public Inventory GetInventory() => m_inventory;
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { if (item != null) item.m_equipped = false; }
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { }
 }
 
 public class Player : Humanoid
@@ -100,7 +100,7 @@ public class Localization
 
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>
     {
-        ["item_bonefragments"] = "Bone fragments", ["item_trophy_skeleton"] = "Skeleton trophy", ["item_lantern"] = "Dvergr lantern",
+        ["item_trophy_skeleton"] = "Skeleton trophy",
         ["piece_container_open"] = "Open", ["piece_container_empty"] = "Empty", ["KEY_Use"] = "E", ["KEY_AltPlace"] = "Shift",
     };
 

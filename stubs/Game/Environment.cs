@@ -7,7 +7,7 @@ using UnityEngine;
 public class EnvSetup
 {
     public string m_name = "";
-    public float m_fogDensity, m_lightIntensity = 1f;
+    public float m_fogDensity;
 }
 
 public class EnvMan : MonoBehaviour
@@ -40,6 +40,5 @@ public class EnvMan : MonoBehaviour
     {
         m_name = a.m_name,
         m_fogDensity = Mathf.Lerp(a.m_fogDensity, b.m_fogDensity, i),
-        m_lightIntensity = Mathf.Lerp(a.m_lightIntensity, b.m_lightIntensity, i),
     };
 }

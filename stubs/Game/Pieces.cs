@@ -98,10 +98,9 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public bool m_recover = true;
     }
 
-    public string m_name = "", m_description = "";
+    public string m_name = "";
     public Sprite m_icon;
     public bool m_groundOnly, m_clipGround;
     public Requirement[] m_resources = Array.Empty<Requirement>();

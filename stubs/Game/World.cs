@@ -62,8 +62,8 @@ public static class World
         scene.m_prefabs.Add(Creature("Deer", Character.Faction.AnimalsVeg));
 
         var env = new GameObject("_EnvMan").AddComponent<EnvMan>();
-        env.m_environments.Add(new EnvSetup { m_name = "Clear", m_fogDensity = 0.01f, m_lightIntensity = 1f });
-        env.m_environments.Add(new EnvSetup { m_name = "Darklands_dark", m_fogDensity = 0.2f, m_lightIntensity = 0.1f });
+        env.m_environments.Add(new EnvSetup { m_name = "Clear", m_fogDensity = 0.01f });
+        env.m_environments.Add(new EnvSetup { m_name = "Darklands_dark", m_fogDensity = 0.2f });
 
         var gui = new GameObject("_InventoryGui");
         gui.AddComponent<InventoryGui>().m_containerGrid = gui.AddComponent<InventoryGrid>();

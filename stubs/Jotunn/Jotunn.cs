@@ -46,15 +46,15 @@ namespace Jotunn.Configs
 {
     public sealed class PieceConfig
     {
-        internal readonly List<(string Item, int Amount, bool Recover)> Requirements = new List<(string, int, bool)>();
+        internal readonly List<(string Item, int Amount)> Requirements = new List<(string, int)>();
 
         public string Name { get; set; }
-        public string Description { get; set; }
-        public string PieceTable { get; set; }
-        public string Category { get; set; }
-        public string[] Usage { get; set; }
+        public string Description { set { } }
+        public string PieceTable { set { } }
+        public string Category { set { } }
+        public string[] Usage { set { } }
 
-        public void AddRequirement(string item, int amount, bool recover) => Requirements.Add((item, amount, recover));
+        public void AddRequirement(string item, int amount, bool recover) => Requirements.Add((item, amount));
     }
 }
 
@@ -79,12 +79,10 @@ namespace Jotunn.Entities
             Piece = PiecePrefab.GetComponent<Piece>();
             if (Piece == null) return;
             Piece.m_name = pieceConfig.Name;
-            Piece.m_description = pieceConfig.Description;
             Piece.m_resources = pieceConfig.Requirements.Select(r => new Piece.Requirement
             {
                 m_resItem = PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>(),
                 m_amount = r.Amount,
-                m_recover = r.Recover,
             }).ToArray();
         }
 
