@@ -48,6 +48,8 @@ namespace ValdeLin.BoneSpire
             code[match].blocks.Clear();
             // The inserted code pushes the current container and the method's first argument, then
             // calls OpenContainerDistance ahead of the original field load.
+            // The call takes the measured distance already on the stack and leaves the body
+            // distance in its place, so m_autoCloseDistance stays the limit it is compared to.
             code.InsertRange(match, new[]
             {
                 loadUI,
