@@ -195,6 +195,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
+        private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
         private bool awoken;
         internal bool started;
 
@@ -208,9 +209,13 @@ namespace UnityEngine
 
         internal void Send(string message)
         {
-            MethodInfo method = null;
-            for (Type type = GetType(); method == null && type != typeof(MonoBehaviour); type = type.BaseType)
-                method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
+            var key = (GetType(), message);
+            if (!Messages.TryGetValue(key, out var method))
+            {
+                for (Type type = GetType(); method == null && type != typeof(MonoBehaviour); type = type.BaseType)
+                    method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
+                Messages[key] = method;
+            }
             try { method?.Invoke(this, null); }
             catch (TargetInvocationException exception) { Console.WriteLine("[Error  : Unity] " + exception.InnerException); }
         }
