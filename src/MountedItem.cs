@@ -1,9 +1,5 @@
 namespace ValdeLin.BoneSpire
 {
-    using System;
-    using HarmonyLib;
-    using UnityEngine;
-
     internal static class MountedItem
     {
         /// <summary>

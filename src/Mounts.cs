@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Jotunn.Extensions;
 using UnityEngine;
 
 namespace ValdeLin.BoneSpire;

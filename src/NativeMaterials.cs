@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
-using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,12 +1,5 @@
 using System;
-using System.Linq;
-using System.Reflection.Emit;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace ValdeLin.BoneSpire

@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using Jotunn.Extensions;
 using UnityEngine;
 
 namespace ValdeLin.BoneSpire

@@ -1,8 +1,5 @@
 using BepInEx.Configuration;
-using Jotunn.Configs;
 using Jotunn.Extensions;
-using Jotunn.Managers;
-using UnityEngine;
 
 namespace ValdeLin.BoneSpire
 {

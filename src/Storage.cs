@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using Jotunn.Extensions;
 using UnityEngine;
 
 namespace ValdeLin.BoneSpire;
