@@ -70,7 +70,7 @@ namespace ValdeLin.BoneSpire
             // Item scale by quality is multiplied onto the donor's own scale, not set in place of
             // it.
             art.transform.localScale = Vector3.Scale((stand ?? prefab).transform.localScale,
-                item.GetScale((float)item.m_quality));
+                item.GetScale(item.m_quality));
             var offsets = item.m_shared.m_itemStandOffsets;
             if (offsets != null)
                 foreach (ItemStand.OrientationSettings offset in offsets) {
