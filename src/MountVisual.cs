@@ -52,13 +52,13 @@ namespace ValdeLin.BoneSpire
             // point relative to the stand itself.
             if (!hasWallFrame)
             {
-                ItemStand stand2 = PrefabManager.Instance.GetPrefab("itemstand")?.GetComponent<ItemStand>();
+                ItemStand itemStand = PrefabManager.Instance.GetPrefab("itemstand")?.GetComponent<ItemStand>();
                 // If the stand prefab is not loaded yet, the frame stays unset and the lookup runs
                 // again on the next mount.
-                if (stand2 != null && stand2.m_attachOther != null) {
+                if (itemStand != null && itemStand.m_attachOther != null) {
                     // Stand rotation undone, so only the attach point's turn relative to its own
                     // stand remains; applied to every later mount.
-                    wallRotation = Quaternion.Inverse(stand2.transform.rotation) * stand2.m_attachOther.rotation;
+                    wallRotation = Quaternion.Inverse(itemStand.transform.rotation) * itemStand.m_attachOther.rotation;
                     hasWallFrame = true;
                 }
             }
@@ -128,11 +128,11 @@ namespace ValdeLin.BoneSpire
                 if (light.GetComponent<LightLod>() == null) light.gameObject.AddComponent<LightLod>();
                 // Any other lights copied along are silenced, so only one lamp shines, with its
                 // flicker and fading scripts off too.
-                foreach (Light source2 in group.GetComponentsInChildren<Light>(true)) {
-                    if (source2 == light) continue;
-                    foreach (MonoBehaviour script in source2.GetComponents<MonoBehaviour>())
+                foreach (Light other in group.GetComponentsInChildren<Light>(true)) {
+                    if (other == light) continue;
+                    foreach (MonoBehaviour script in other.GetComponents<MonoBehaviour>())
                         if (script is LightLod || script is LightFlicker) script.enabled = false;
-                    source2.enabled = false;
+                    other.enabled = false;
                 }
             } else if (!lightWarning) {
                 lightWarning = true;

@@ -165,8 +165,8 @@ public sealed class SpireMounts : MonoBehaviour
         // Without access, only the shared lantern count is shown.
         if (!PrivateArea.CheckAccess(transform.position, 0f, false, false)) return shared;
         if (Trophy && item.Length != 0) { var metadata = ObjectDB.instance.GetItemPrefab(item)?.GetComponent<ItemDrop>(); if (metadata != null) shared += "\n" + Localization.instance.Localize(metadata.m_itemData.m_shared.m_name); }
-        string xmasLocalItemText = item.Length != 0 ? "[$KEY_AltPlace + $KEY_Use] " + (Trophy ? "Remove trophy" : "Remove lantern") : (Trophy ? "Use a trophy from your hotbar" : "Use a Dvergr lantern from your hotbar");
-        return shared + "\n" + Localization.instance.Localize((Trophy ? "" : "Post " + (slot + 1) + " · ") + xmasLocalItemText);
+        string action = item.Length != 0 ? "[$KEY_AltPlace + $KEY_Use] " + (Trophy ? "Remove trophy" : "Remove lantern") : (Trophy ? "Use a trophy from your hotbar" : "Use a Dvergr lantern from your hotbar");
+        return shared + "\n" + Localization.instance.Localize((Trophy ? "" : "Post " + (slot + 1) + " · ") + action);
     }
 }
 

@@ -21,11 +21,11 @@ namespace ValdeLin.BoneSpire
         {
             var source = PrefabManager.Instance.GetPrefab(length == 4 ? "wood_pole_log_4" : "wood_pole_log");
             if (source == null) throw new InvalidOperationException("Native Core Wood pole unavailable: " + length + "m");
-            var wornMachine = source.GetComponent<WearNTear>();
+            var wear = source.GetComponent<WearNTear>();
             // Meshes are taken from the intact-state child when the piece has one, and any
             // renderer under a worn, broken or damaged node is dropped so only the whole log is
             // copied.
-            var renderers = (wornMachine != null && wornMachine.m_new != null ? wornMachine.m_new : source)
+            var renderers = (wear != null && wear.m_new != null ? wear.m_new : source)
                 .GetComponentsInChildren<MeshRenderer>(true)
                 .Where(r => r.GetComponent<MeshFilter>()?.sharedMesh != null && !Damaged(r.transform, source.transform))
                 .ToArray();

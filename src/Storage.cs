@@ -96,8 +96,8 @@ internal static class SpireThumbnail {
         if (!Icons.TryGetValue(name, out Sprite icon)) {
             var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             try {
-                string icon_path = Path.Combine(BoneSpirePlugin.AssetDirectory, name + "-icon.png");
-                if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(icon_path), true)) throw new InvalidDataException(icon_path);
+                string iconPath = Path.Combine(BoneSpirePlugin.AssetDirectory, name + "-icon.png");
+                if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(iconPath), true)) throw new InvalidDataException(iconPath);
                 icon = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(.5f, .5f));
                 Icons.Add(name, icon);
             } catch {
