@@ -12,7 +12,7 @@ public static class SpireRules {
     /// <summary>
     /// Storage grids are 6x3 for the greater spire and 2x2 for the lesser one.
     /// </summary>
-    public const int GreaterWidth = 6, GreaterHeight = 3, LesserWidth = 2, LesserRows = 2, GreaterCapacity = 900, LesserCapacity = 200;
+    public const int GreaterWidth = 6, GreaterRows = 3, LesserWidth = 2, LesserRows = 2, GreaterCapacity = 900, LesserCapacity = 200;
     internal static ProtectionValues Protection = new(10, 100, 0, 5, 100);
     public static float MinimumRadius => Protection.GreaterMin;
     public static float MaximumRadius => Protection.GreaterMax;
@@ -27,7 +27,7 @@ public static class SpireRules {
         return bones <= 0 ? 0 : (int)Math.Min(5, Math.Ceiling(bones * 2));
     }
     public static int Width(bool greater) => greater ? GreaterWidth : LesserWidth;
-    public static int Rows(bool greater) => greater ? GreaterHeight : LesserRows;
+    public static int Rows(bool greater) => greater ? GreaterRows : LesserRows;
     /// <summary>
     /// Computed in long and clamped; with a 50 stack the greater spire holds 6*3*50 = 900.
     /// </summary>
