@@ -43,7 +43,7 @@ namespace ValdeLin.BoneSpire
                 _harmony = new Harmony(Guid);
                 _harmony.PatchAll(typeof(BoneSpirePlugin).Assembly);
                 PrefabManager.OnVanillaPrefabsAvailable += Register;
-                Log.LogInfo("Bone Spire 0.1.9: hooks installed; waiting for vanilla prefabs");
+                Log.LogInfo("Bone Spire " + Version + ": hooks installed; waiting for vanilla prefabs");
             }
             catch (Exception exception)
             {

@@ -8,9 +8,9 @@ namespace ValdeLin.BoneSpire
     internal static class SpawnProtection
     {
         private static readonly FieldInfo ObjectsField = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
-        private static readonly int GreaterHash = StringExtensionMethods.GetStableHashCode("gp_bonespire_greater");
-        private static readonly int TrophyHash = StringExtensionMethods.GetStableHashCode("gp_bonespire_lesser_trophy");
-        private static readonly int LesserHash = StringExtensionMethods.GetStableHashCode("gp_bonespire_lesser");
+        private static readonly int GreaterHash = StringExtensionMethods.GetStableHashCode(BoneSpirePlugin.GreaterName);
+        private static readonly int TrophyHash = StringExtensionMethods.GetStableHashCode(BoneSpirePlugin.TrophyName);
+        private static readonly int LesserHash = StringExtensionMethods.GetStableHashCode(BoneSpirePlugin.LesserName);
 
         private static ZDOMan _world;
         private static float _nextRefresh;
@@ -58,7 +58,7 @@ namespace ValdeLin.BoneSpire
                         Zones.Add(new Zone { Id = zdo, Position = zdo.GetPosition() });
                     else if (prefab == LesserHash || prefab == TrophyHash)
                     {
-                        var bonus = SpireRules.LesserBonus(zdo.GetInt("gp_bs_bones_v1"),
+                        var bonus = SpireRules.LesserBonus(zdo.GetInt(SpireBehaviour.CountKey),
                             SpireRules.Capacity(false, StorageRules.BoneStackSize()));
                         // Lesser spires with no bonus are left out, so they never add to a greater
                         // spire's radius.
@@ -66,7 +66,7 @@ namespace ValdeLin.BoneSpire
                     }
                 }
                 foreach (var zone in Zones)
-                    zone.Radius = SpireRules.Radius(zone.Id.GetInt("gp_bs_bones_v1"),
+                    zone.Radius = SpireRules.Radius(zone.Id.GetInt(SpireBehaviour.CountKey),
                         SpireRules.Capacity(true, StorageRules.BoneStackSize()), SumBonuses(zone.Position));
             }
             catch (Exception ex)
