@@ -39,10 +39,9 @@ namespace ValdeLin.BoneSpire
             get
             {
                 if (_empty != null) { return _empty; }
-                var mesh = new Mesh();
-                mesh.name = "BS_EmptyStage";
-                _empty = mesh;
-                return mesh;
+                _empty = new Mesh();
+                _empty.name = "BS_EmptyStage";
+                return _empty;
             }
         }
 
